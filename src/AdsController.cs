@@ -85,7 +85,6 @@ public class AdsController : MonoBehaviour, IBannerAdListener, IInterstitialAdLi
         {
             var obj = new GameObject("AdsController");
             instance = obj.AddComponent<AdsController>();
-            instance.Init();
         }
         return instance;
     }
@@ -103,7 +102,7 @@ public class AdsController : MonoBehaviour, IBannerAdListener, IInterstitialAdLi
         }
         instance = this;
         DontDestroyOnLoad(instance.gameObject);
-        // Init can already have run when Instance() created this component, so it is not repeated.
+        // Instance() leaves Init to this Awake, which AddComponent runs, so Init runs once.
         if (!inited)
         {
             Init();
