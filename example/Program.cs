@@ -27,7 +27,6 @@ while (!Player.Ended && (line = Console.ReadLine()) != null)
     {
         continue;
     }
-    var method = typeof(AdsController).GetMethod(words[0], BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, Type.EmptyTypes);
     switch (words[0])
     {
         case "wait":
@@ -53,6 +52,7 @@ while (!Player.Ended && (line = Console.ReadLine()) != null)
             Console.Write(text.text);
             break;
         default:
+            var method = typeof(AdsController).GetMethod(words[0], BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly, Type.EmptyTypes);
             if (method != null)
             {
                 method.Invoke(ads, null);
