@@ -287,11 +287,15 @@ public class AdsController : MonoBehaviour, IBannerAdListener, IInterstitialAdLi
     }
 
     /// <summary>
-    /// Builds a fresh AdMob interstitial and requests it; Update calls this again after a failure
-    /// or close, since a shown interstitial must be replaced.
+    /// Builds a fresh AdMob interstitial, destroying the one it replaces, and requests it; Update
+    /// calls this again after a failure or close, since a shown interstitial must be replaced.
     /// </summary>
     public void InitLargeBanner()
     {
+        if (largeBanner != null)
+        {
+            largeBanner.Destroy();
+        }
         string adUnitId = largeBannerUnitIdAndroid;
 
         // Create an interstitial.
@@ -947,8 +951,10 @@ public class AdsController : MonoBehaviour, IBannerAdListener, IInterstitialAdLi
 
         if (dict.ContainsKey("UNITYADSGAMEID"))
         {
-            if (int.TryParse(dict["UNITYADSGAMEID"], out unityAdsGameID))
+            int _g = 0;
+            if (int.TryParse(dict["UNITYADSGAMEID"], out _g))
             {
+                unityAdsGameID = _g;
                 Log("New unityAdsGameID: " + unityAdsGameID);
             }
         }

@@ -101,12 +101,14 @@ public class AdsTests : PlayerTest
     }
 
     [Fact]
-    public void FailedInterstitialIsBuiltAndRequestedAgainOnTheNextFrame()
+    public void FailedInterstitialIsDestroyedAndBuiltAndRequestedAgainOnTheNextFrame()
     {
         Applied("ADSPROVIDER", "others");
         TakeLog();
         Frames(2);
-        Assert.Equal(2, TakeLog().Split("Requesting large banner").Length - 1);
+        var text = TakeLog();
+        Assert.Equal(2, text.Split("Requesting large banner").Length - 1);
+        Assert.Equal(2, text.Split("AdMob interstitial  destroyed").Length - 1);
     }
 
     [Fact]
