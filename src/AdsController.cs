@@ -1106,14 +1106,14 @@ public class AdsController : MonoBehaviour, IBannerAdListener, IInterstitialAdLi
             ADHideBanner();
             // Without this resource the method returns here, leaving AdMob unset and the top
             // banner not shown for the current scene.
-            var UnityAdsSettings = Resources.Load("UnityAdsSettings") as UnityAdsSettings;
-            if (UnityAdsSettings == null)
+            var unityAdsSettings = Resources.Load("UnityAdsSettings") as UnityAdsSettings;
+            if (unityAdsSettings == null)
             {
                 Log("Failed to initialize Unity Ads. Settings file not found.");
                 return;
             }
-            UnityAdsSettings.androidGameId = unityAdsGameID.ToString();
-            UnityAdsSettings.iosGameId = unityAdsGameID.ToString();
+            unityAdsSettings.androidGameId = unityAdsGameID.ToString();
+            unityAdsSettings.iosGameId = unityAdsGameID.ToString();
             UnityAdsHelper.Initialize();
 
             if (useLargeBanners)
@@ -1133,14 +1133,14 @@ public class AdsController : MonoBehaviour, IBannerAdListener, IInterstitialAdLi
         {
             Log("Ads provider " + adsProvider);
             Log(topBannerUnitIdAndroid + "\n" + largeBannerUnitIdAndroid);
-            var UnityAdsSettings = Resources.Load("UnityAdsSettings") as UnityAdsSettings;
-            if (UnityAdsSettings == null)
+            var unityAdsSettings = Resources.Load("UnityAdsSettings") as UnityAdsSettings;
+            if (unityAdsSettings == null)
             {
                 Log("Failed to initialize Unity Ads. Settings file not found.");
                 return;
             }
-            UnityAdsSettings.androidGameId = unityAdsGameID.ToString();
-            UnityAdsSettings.iosGameId = unityAdsGameID.ToString();
+            unityAdsSettings.androidGameId = unityAdsGameID.ToString();
+            unityAdsSettings.iosGameId = unityAdsGameID.ToString();
             UnityAdsHelper.Initialize();
 
             Log("Unity ads initialized");
